@@ -98,7 +98,7 @@ internal static class AdvancedSuitMaterials
     private static bool initialized;
 
     private static BepInEx.Logging.ManualLogSource Logger
-        => Plugin.Log;
+        => BM_Suits.Plugin.Log;
 
     internal static void Initialize()
     {
@@ -119,7 +119,7 @@ internal static class AdvancedSuitMaterials
     {
         definitions.Clear();
 
-        string suitRoot = Plugin.MoreSuitsDirectory;
+        string suitRoot = BM_Suits.Plugin.MoreSuitsDirectory;
 
         if (!Directory.Exists(suitRoot))
         {
@@ -226,7 +226,7 @@ internal static class AdvancedSuitMaterials
 
             string targetPath =
                 Path.Combine(
-                    Plugin.MoreSuitsDirectory,
+                    BM_Suits.Plugin.MoreSuitsDirectory,
                     definition.SuitName + ".png");
 
             try
@@ -1470,12 +1470,17 @@ internal static class AdvancedSuitMaterials
 
         if (parts.Length >= 4)
         {
-            // An unparsable alpha leaves a at 0, because TryParse writes 0 on failure.
-            float.TryParse(
+            // An unparsable alpha keeps the default of 1, since TryParse writes 0 on failure.
+            float parsedAlpha;
+
+            if (float.TryParse(
                 parts[3].Trim(),
                 NumberStyles.Float,
                 CultureInfo.InvariantCulture,
-                out a);
+                out parsedAlpha))
+            {
+                a = parsedAlpha;
+            }
         }
 
         return new Color(r, g, b, a);
@@ -1544,6 +1549,6 @@ public class BMSuitsController : MonoBehaviour
         // the instance alive.
         DontDestroyOnLoad(this);
 
-        Plugin.Log.LogInfo("BMSuitsController is initializing.");
+        BM_Suits.Plugin.Log.LogInfo("BMSuitsController is initializing.");
     }
 }

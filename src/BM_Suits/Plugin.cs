@@ -36,6 +36,7 @@ namespace BM_Suits
             // StartOfRound.Start postfix can read them.
             SuitAudio.Initialize();
             AdvancedSuitMaterials.Initialize();
+            gameObject.AddComponent<BMSuitsController>();
             Harmony harmony = new Harmony(ModGuid);
             harmony.PatchAll(typeof(Plugin).Assembly);
             Log.LogInfo("BM_Suits Harmony patches applied.");
