@@ -1470,7 +1470,8 @@ internal static class AdvancedSuitMaterials
 
         if (parts.Length >= 4)
         {
-            // An unparsable alpha keeps the default of 1, since TryParse writes 0 on failure.
+            // TryParse writes 0 on failure, so it fills a separate value and an unparsable alpha
+            // keeps the default of 1.
             float parsedAlpha;
 
             if (float.TryParse(
