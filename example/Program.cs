@@ -99,11 +99,7 @@ public static class Host
     public static void SetUpGame()
     {
         List<string> suitNames = new List<string> { "Orange suit", "Green suit", "Hazard suit", "Pajama suit" };
-
-        if (Directory.Exists(MoreSuitsDirectory))
-        {
-            suitNames.AddRange(Directory.GetFiles(MoreSuitsDirectory, "*.png").OrderBy(path => path).Select(Path.GetFileNameWithoutExtension));
-        }
+        suitNames.AddRange(SuitTextures().Select(Path.GetFileNameWithoutExtension));
 
         foreach (string suitName in suitNames)
         {
@@ -215,10 +211,19 @@ public static class Host
         return mesh;
     }
 
+    /// <summary>
+    /// The PNGs at the top of moresuits/, in name order.
+    /// </summary>
+    private static IEnumerable<string> SuitTextures()
+    {
+        return Directory.Exists(MoreSuitsDirectory)
+            ? Directory.GetFiles(MoreSuitsDirectory, "*.png").OrderBy(path => path)
+            : Enumerable.Empty<string>();
+    }
+
     private static void PrintSuitTextures(string when)
     {
-        string[] files = Directory.Exists(MoreSuitsDirectory) ? Directory.GetFiles(MoreSuitsDirectory, "*.png") : new string[0];
-        Console.WriteLine("PNGs at the top of moresuits/ " + when + ": " + string.Join(", ", files.Select(Path.GetFileName)));
+        Console.WriteLine("PNGs at the top of moresuits/ " + when + ": " + string.Join(", ", SuitTextures().Select(Path.GetFileName)));
     }
 
     private static void PrintRenderers()

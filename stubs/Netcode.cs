@@ -10,8 +10,7 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Temp,
-        Persistent
+        Temp
     }
 }
 
@@ -19,7 +18,6 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Reliable,
         ReliableSequenced
     }
 

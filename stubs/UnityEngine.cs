@@ -259,13 +259,11 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point,
         Bilinear
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
         Clamp
     }
 
@@ -483,7 +481,6 @@ namespace UnityEngine.Networking
     {
         public enum Result
         {
-            InProgress,
             Success,
             ConnectionError,
             DataProcessingError
