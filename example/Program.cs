@@ -94,7 +94,8 @@ public static class Host
     /// <summary>
     /// The game's and More Suits' part before the first round: four suits and one more for each PNG
     /// at the top of moresuits/, More Suits' extra materials, two players (player 0 is local, player
-    /// 1 wears the first suit from moresuits/), and a host session.
+    /// 1 wears the first suit from moresuits/ and, having rejoined, is network client 2), and a host
+    /// session.
     /// </summary>
     public static void SetUpGame()
     {
@@ -110,6 +111,7 @@ public static class Host
         MoreSuitsMod.customMaterials.Add(new Material("MoreMaterials-Glass", litProperties));
         MoreSuitsMod.customMaterials.Add(new Material("MoreMaterials-Transparent", litProperties));
         Players = new PlayerControllerB[] { CreatePlayer(0, 0), CreatePlayer(1, 4) };
+        Players[1].actualClientId = 2;
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().localPlayerController = Players[0];
         new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
     }

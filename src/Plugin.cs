@@ -631,6 +631,10 @@ internal static class AdvancedSuitMaterials
                 uvs,
                 loadedLayers);
 
+        // The masks are only read to assign triangles, so they are freed once that is done.
+        foreach (LoadedLayer layer in loadedLayers)
+            UnityEngine.Object.Destroy(layer.Mask);
+
         int[] layerTriangleCounts =
             new int[layerCount];
 
@@ -1113,7 +1117,8 @@ internal static class AdvancedSuitMaterials
                     continue;
 
                 // Original materials were copied into the generated array, so they are excluded
-                // from Destroy; only the cloned layer materials are freed.
+                // from Destroy; only the cloned layer materials and the base textures that
+                // LoadTexture loaded for them are freed.
                 bool originalMaterial = false;
 
                 if (state.OriginalMaterials != null)
@@ -1130,7 +1135,15 @@ internal static class AdvancedSuitMaterials
                 }
 
                 if (!originalMaterial)
+                {
+                    if (material.mainTexture != null &&
+                        material.mainTexture.name.StartsWith("BM_Suits_", StringComparison.Ordinal))
+                    {
+                        UnityEngine.Object.Destroy(material.mainTexture);
+                    }
+
                     UnityEngine.Object.Destroy(material);
+                }
             }
         }
 

@@ -13,6 +13,7 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : MonoBehaviour
     {
         public ulong playerClientId;
+        public ulong actualClientId;
         public int currentSuitID;
         public AudioSource movementAudio;
         public SkinnedMeshRenderer thisPlayerModel;

@@ -66,8 +66,8 @@ public sealed class SoundTests
     public void ServerForwardsOnlyThePlayersOwnRequestAndAClientIgnoresAnIndexOutsideTheGroup()
     {
         CustomMessagingManager server = Messaging;
-        server.ReceiveNamedMessage("BM_Suits.Jump.Request", 1, Host.Payload(1, 0, 2));
-        server.ReceiveNamedMessage("BM_Suits.Jump.Request", 2, Host.Payload(1, 0, 1));
+        server.ReceiveNamedMessage("BM_Suits.Jump.Request", 2, Host.Payload(1, 0, 2));
+        server.ReceiveNamedMessage("BM_Suits.Jump.Request", 1, Host.Payload(1, 0, 1));
         Assert.Equal(new[] { new SentMessage("BM_Suits.Jump.Broadcast", null, Host.Payload(1, 0, 2)) }.Select(Describe), server.Sent.Select(Describe));
         Assert.Equal("Orange_Jump_2", Orange.jumpAudio.name);
 
@@ -84,13 +84,17 @@ public sealed class SoundTests
     }
 
     [Fact]
-    public void SwitchingToAnotherSuitPlaysAndBroadcastsItsSuitUpClipOnce()
+    public void SwitchingToAnotherSuitPlaysAndBroadcastsItsSuitUpClipOnceAndTheServerForwardsARemotePlayersSwitch()
     {
         UnlockableSuit green = Host.Rack(1);
         green.SwitchSuitToThis(Local);
         Assert.Equal("Green_SuitUp", Local.movementAudio.LastPlayed.name);
         green.SwitchSuitToThis(Local);
         Assert.Equal(new[] { new SentMessage("BM_Suits.SuitUp.Broadcast", null, Host.Payload(0, 1, 0)) }.Select(Describe), Messaging.Sent.Select(Describe));
+
+        Messaging.ReceiveNamedMessage("BM_Suits.SuitUp.Request", 2, Host.Payload(1, 1, 0));
+        Assert.Equal("Green_SuitUp", Host.Players[1].movementAudio.LastPlayed.name);
+        Assert.Equal(Host.Payload(1, 1, 0), Messaging.Sent.Last().Payload);
     }
 
     private static string Describe(SentMessage message)

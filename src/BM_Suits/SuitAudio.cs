@@ -450,8 +450,10 @@ namespace BM_Suits
             reader.ReadValueSafe(out int suitId);
             reader.ReadValueSafe(out int clipIndex);
 
-            // The server forwards only requests where the sender matches the player field.
-            if (sender != playerId) return;
+            // The server forwards only requests where the sender is the network client of the
+            // player in that slot.
+            PlayerControllerB player = GetPlayer(playerId);
+            if (player == null || sender != player.actualClientId) return;
 
             BroadcastJumpSelection(playerId, suitId, clipIndex);
         }
@@ -562,7 +564,8 @@ namespace BM_Suits
             reader.ReadValueSafe(out int suitId);
             reader.ReadValueSafe(out int clipIndex);
 
-            if (sender != playerId) return;
+            PlayerControllerB player = GetPlayer(playerId);
+            if (player == null || sender != player.actualClientId) return;
 
             BroadcastSuitUpSelection(playerId, suitId, clipIndex);
         }
