@@ -97,7 +97,7 @@ internal static class AdvancedSuitMaterials
 
     private static bool initialized;
 
-    private static BepInEx.Logging.ManualLogSource Logger
+    private static ManualLogSource Logger
         => BM_Suits.Plugin.Log;
 
     internal static void Initialize()
@@ -527,7 +527,7 @@ internal static class AdvancedSuitMaterials
 
         int suitIndex = player.currentSuitID;
 
-        var unlockables =
+        List<UnlockableItem> unlockables =
             StartOfRound.Instance.unlockablesList.unlockables;
 
         // An out-of-range suit ID gives null, and the player is left restored.
@@ -665,15 +665,14 @@ internal static class AdvancedSuitMaterials
             {
                 // triangleIndex is the same running count used to build triangleLayerAssignments;
                 // both loops walk the submeshes and step by 3 in the same order.
-                int assignedLayer = triangleIndex;
                 int layerIndex = -1;
 
-                if (assignedLayer >= 0 &&
-                    assignedLayer <
+                if (triangleIndex >= 0 &&
+                    triangleIndex <
                     triangleLayerAssignments.Length)
                 {
                     layerIndex =
-                        triangleLayerAssignments[assignedLayer];
+                        triangleLayerAssignments[triangleIndex];
                 }
 
                 if (layerIndex >= 0 &&

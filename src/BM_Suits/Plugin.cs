@@ -31,7 +31,7 @@ namespace BM_Suits
         private void Awake()
         {
             Log = Logger;
-            Log.LogInfo("BM_Suits v1.5.0 initializing...");
+            Log.LogInfo("BM_Suits v" + ModVersion + " initializing...");
             // Sounds are scanned before patches apply, so the path tables are filled before any
             // StartOfRound.Start postfix can read them.
             SuitAudio.Initialize();

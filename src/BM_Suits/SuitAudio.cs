@@ -112,7 +112,7 @@ namespace BM_Suits
             new Dictionary<string, SoundGroup>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Instances are only queued and aged out here; nothing shown adds to these lists.
+        /// Entries are only aged out by PrunePending; nothing adds to these lists.
         /// </summary>
         private sealed class PendingSuitUpSelection
         {
